@@ -346,7 +346,7 @@ namespace DownloadFirmware
             byte[] Buf = new byte[13 + 6];
             OpenFileDialog myOpenFileDialog = new OpenFileDialog();
             // Get utility name
-            myOpenFileDialog.FileName = Process.GetCurrentProcess().MainModule.FileName;
+            myOpenFileDialog.FileName = Application.ExecutablePath;
 
             // Read main utility to get the new Firmware Information.
             Stream_FirmwareFile = myOpenFileDialog.OpenFile();
