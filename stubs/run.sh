@@ -14,7 +14,6 @@ if [ "$(stat -c %s out/DownloadFirmware.exe)" -gt $size ]; then
     exit 1
 fi
 cp out/DownloadFirmware.exe out/Update.exe
-cp out/DownloadFirmware.exe.config out/Update.exe.config
 truncate -s $size out/Update.exe
 # Header: the file name cut or padded with NUL bytes to 13, then year - 1980, month, day,
 # hour, minute and second of its modification time.
