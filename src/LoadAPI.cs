@@ -751,20 +751,24 @@ namespace DownloadFirmware
             UInt16 TotalCOMModule = 0;
             string[] AllPortList = null;
 
-            // PortList is sized to the count of boards reported, and TotalModules counts the
-            // entries actually filled. Entries past TotalModules stay null.
+            // PortList is sized to the count of boards and ports reported, and TotalModules counts
+            // the entries actually filled. Entries past TotalModules stay null.
             TotalModules = 0;
             try
             {
                 // A throw from the native call, for example when CM100.dll cannot be loaded, is
                 // treated as zero cards.
                 TotalCPM100Module = CM100_TotalCPM100Board();
+                TotalDNM100Module = CM100_TotalDNM100Board();
             }
             catch
             {
                 TotalCPM100Module = 0;
                 TotalDNM100Module = 0;
             }
+            // Serial ports whose module answers the probe.
+            AllPortList = new WMIClass().ScanComPort();
+            TotalCOMModule = (UInt16)AllPortList.Length;
             PortList = new string[TotalCPM100Module + TotalDNM100Module + TotalCOMModule]; 
 
             if(TotalCPM100Module!=0)
@@ -1083,9 +1087,8 @@ namespace DownloadFirmware
                     FileInfo.Size = new byte[4];
 
                     FileName_Buf = System.Text.Encoding.Default.GetBytes(FileName);
-                    // A name longer than 13 bytes throws here and returns Err_AcceError after the
-                    // erase has already run.
-                    Array.Copy(FileName_Buf, 0, FileInfo.Name, 0, FileName_Buf.Length);
+                    // A name longer than the 13 name bytes is cut to them.
+                    Array.Copy(FileName_Buf, 0, FileInfo.Name, 0, Math.Min(FileName_Buf.Length, FileInfo.Name.Length));
 
                     FileInfo.Year = Year;
                     FileInfo.Month = Month;

@@ -74,6 +74,9 @@ unsigned short CM100_TotalCPM100Board(void)
     return total;
 }
 
+/* Only CPM100 cards are served. */
+unsigned short CM100_TotalDNM100Board(void) { return 0; }
+
 unsigned short CM100_BoardIsActive(unsigned char BoardNo) { return CardCheck(BoardNo); }
 unsigned short CM100_ActiveBoard(unsigned char BoardNo) { return CardCheck(BoardNo); }
 unsigned short CM100_Load_Init(unsigned char BoardNo) { return CardCheck(BoardNo); }
