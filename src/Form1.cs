@@ -91,8 +91,8 @@ namespace DownloadFirmware
         {
             // Calculate the CRC checksum in Firmware data.
             New_CRC = Download.Load_CalculatedCRC(DataBuf, (int)New_FileSize);
-            // Close stream read.
-            Stream_FirmwareFile.Close();
+            // Close the stream this read was started on.
+            ((Stream)ar.AsyncState).Close();
 
             // Update the New_Firmware Information on UI.
             MethodInvoker methodHandle = delegate { UpdateUI(); };
@@ -128,8 +128,9 @@ namespace DownloadFirmware
                 MessageBox.Show("Search no any CPM100");
                 return;
             }
-            // Disable Download button.
+            // Disable Download button and the module list until the transfer ends.
             Btn_StartDownload.Enabled = false;
+            ComboBox_ActiveBoard.Enabled = false;
              int status;
 
             // Setup the Progress Bar 
@@ -144,16 +145,18 @@ namespace DownloadFirmware
             {
                 MessageBox.Show("Can't download firmware Information!(Code: " + status + ")");
                 Btn_StartDownload.Enabled = true;
+                ComboBox_ActiveBoard.Enabled = true;
                 return;
             }
 
-            // Send Firmware data to active module
+            // Send Firmware data to active module, from the first block.
+            IsInit = 0;
             Timer_Downloading.Enabled = true;   // The ProgressBar change step by timer
         }
 
         /// <summary>
-        /// Per-transfer state that lives across timer ticks. IsInit is only ever set, so z and
-        /// FileSize are loaded once per run; the utility closes after a complete download.
+        /// Per-transfer state that lives across timer ticks. Start Download clears IsInit, so z and
+        /// FileSize are loaded again for each transfer.
         /// </summary>
         private static byte IsInit = 0;
         private static UInt16 z = 0;
@@ -194,7 +197,9 @@ namespace DownloadFirmware
             if (status != 0)
             {
                 MessageBox.Show("Can't download firmware!(Code:" + status + ")");
-                // The timer is left disabled, so the transfer stops at this block.
+                // The timer is left disabled, so the transfer stops at this block, and the module
+                // can be selected again.
+                ComboBox_ActiveBoard.Enabled = true;
                 return;
             }
 
@@ -350,6 +355,12 @@ namespace DownloadFirmware
 
             // Read main utility to get the new Firmware Information.
             Stream_FirmwareFile = myOpenFileDialog.OpenFile();
+            if (Stream_FirmwareFile.Length <= UtilitySize + (13 + 6))
+            {   // No firmware appended to this utility.
+                Stream_FirmwareFile.Close();
+                MessageBox.Show("No firmware in this utility!");
+                return;
+            }
             // The stream stays open until ReadFileComplete closes it.
             Stream_FirmwareFile.Position = UtilitySize;  // set position to firmware file location
             Stream_FirmwareFile.Read(Buf, 0, 13 + 6);
@@ -371,7 +382,7 @@ namespace DownloadFirmware
             AsyncCallback callback = ReadFileComplete;
             // UpdateUI, which enables Start, runs only after this read completes and the CRC is
             // computed.
-            Stream_FirmwareFile.BeginRead(DataBuf, 0, (int)New_FileSize, callback, null);
+            Stream_FirmwareFile.BeginRead(DataBuf, 0, (int)New_FileSize, callback, Stream_FirmwareFile);
         }
 
         private void Btn_Info_Click(object sender, EventArgs e)
@@ -749,6 +760,8 @@ namespace DownloadFirmware
                             RegistryKey tHKLs3 = tHKLs2.OpenSubKey("Device Parameters");
 
                             String value = (String)tHKLs3.GetValue("PortName");
+                            tHKLs3.Close();
+                            tHKLs2.Close();
 
                             // The device applies only when its PortName equals this SERIALCOMM
                             // entry's value.
@@ -805,9 +818,11 @@ namespace DownloadFirmware
                                 }
                             }
                         }
+                        tHKLs1.Close();
                     }
                 }
             }
+            tHKLs.Close();
             // Trims the result to the ports found.
             String[] SaveList = new String[TempNum];
             Array.Copy(RegList, SaveList, TempNum);

@@ -89,6 +89,60 @@ namespace DownloadFirmware.Tests
             Assert.Equal(image, File.ReadAllBytes(Path.Combine(dir, "2", "image")));
         }
 
+        /// <summary>
+        /// Closes each message box that the form shows, so that the form's own code runs on.
+        /// </summary>
+        private static Timer CloseMessageBoxes()
+        {
+            Timer timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+                    box.Close();
+            };
+            timer.Start();
+            return timer;
+        }
+
+        private static void Call(DownLoad form, string name)
+        {
+            MethodInfo method = typeof(DownLoad).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance);
+            method.Invoke(form, new object[] { form, EventArgs.Empty });
+        }
+
+        [Fact]
+        public void StartDownload_LocksTheListAndStartsOverAfterAFailedBlock()
+        {
+            string dir = Cards(2);
+            byte[] image = new byte[2 * 8186 + 100];
+            new Random(2).NextBytes(image);
+            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            using (CloseMessageBoxes())
+            using (DownLoad form = new DownLoad())
+            {
+                ComboBox list = (ComboBox)typeof(DownLoad).GetField("ComboBox_ActiveBoard", flags).GetValue(form);
+                LoadAPI Download = (LoadAPI)typeof(DownLoad).GetField("Download", flags).GetValue(form);
+                typeof(DownLoad).GetField("New_FileName", flags).SetValue(form, "firmware.bin");
+                typeof(DownLoad).GetField("New_FileSize", flags).SetValue(form, (uint)image.Length);
+                typeof(DownLoad).GetField("DataBuf", flags).SetValue(form, image);
+                Call(form, "DownLoad_Load");
+                Assert.Equal(0, Download.Load_SelectDevice("CPM100(U):Board2"));
+
+                Call(form, "Btn_StartDownload_Click");
+                Assert.False(list.Enabled);
+                Call(form, "Timer_Downloading_Tick");
+                Directory.Move(Path.Combine(dir, "2"), Path.Combine(dir, "gone"));
+                Call(form, "Timer_Downloading_Tick");
+                Assert.True(list.Enabled);
+                Directory.Move(Path.Combine(dir, "gone"), Path.Combine(dir, "2"));
+
+                Call(form, "Btn_StartDownload_Click");
+                for (int block = 0; block < 3; block++)
+                    Call(form, "Timer_Downloading_Tick");
+            }
+            Assert.Equal(image, File.ReadAllBytes(Path.Combine(dir, "2", "image")));
+        }
+
         [Fact]
         public void InfoButton_AboutBoxShowsItsLinks()
         {
@@ -126,13 +180,14 @@ namespace DownloadFirmware.Tests
         }
 
         [Fact]
-        public void Download_RejectsLongNamesAndBlocksPastTheBuffer()
+        public void Download_CutsLongNamesAndRejectsBlocksPastTheBuffer()
         {
             LoadAPI Download = new LoadAPI();
 
-            Cards(2);
+            string dir = Cards(2);
             Assert.Equal(0, Download.Load_SelectDevice("CPM100(U):Board2"));
-            Assert.Equal(LoadAPI.Err_AcceError, Download.Load_SendFirmwareInfo("firmware-long.bin", 44, 3, 5, 9, 7, 1, 0, 10));
+            Assert.Equal(0, Download.Load_SendFirmwareInfo("firmware-long.bin", 44, 3, 5, 9, 7, 1, 0, 10));
+            Assert.Equal("firmware-long", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(dir, "2", "info")), 0, 13));
             Assert.Equal(0, Download.Load_SendFirmwareInfo("firmware.bin", 44, 3, 5, 9, 7, 1, 0, 10));
             Assert.Equal(LoadAPI.Err_DownloadError, Download.Load_SendFirmwareData(0, new byte[10], 5, 10));
         }
