@@ -7,8 +7,6 @@ using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
-using DownloadFirmware;
 using System.Threading;
 using System.IO.Ports;
 using Microsoft.Win32;
