@@ -153,12 +153,12 @@ namespace DownloadFirmware
         }
 
         /// <summary>
-        /// Per-transfer state that lives across timer ticks. Start Download clears IsInit, so z and
-        /// FileSize are loaded again for each transfer.
+        /// Per-transfer state that lives across timer ticks. Start Download clears IsInit, so
+        /// BlockIndex and RemainingSize are loaded again for each transfer.
         /// </summary>
         private static byte IsInit = 0;
-        private static UInt16 z = 0;
-        private static UInt32 FileSize = 0;
+        private static UInt16 BlockIndex = 0;
+        private static UInt32 RemainingSize = 0;
 
         private void Timer_Downloading_Tick(object sender, EventArgs e)
         {
@@ -167,31 +167,31 @@ namespace DownloadFirmware
             Timer_Downloading.Enabled = false;
             if (IsInit == 0)
             {
-                z = 0;
-                FileSize = New_FileSize;
+                BlockIndex = 0;
+                RemainingSize = New_FileSize;
                 IsInit = 1;
             }
 
             // Shows the number of blocks already sent, before this one goes out.
-            ProgressBar_Downloading.Value = z;
+            ProgressBar_Downloading.Value = BlockIndex;
 
             int status;
             UInt32 dataLen;
-            // FileSize holds the bytes not yet sent. For example, 10000 bytes with a 4096-byte
-            // block go out as 4096, 4096 and 1808. A remainder exactly equal to BLOCKSIZE is sent
-            // by the else branch.
-            if (FileSize > Download.BLOCKSIZE)
+            // RemainingSize holds the bytes not yet sent. For example, 10000 bytes with a
+            // 4096-byte block go out as 4096, 4096 and 1808. A remainder exactly equal to
+            // BLOCKSIZE is sent by the else branch.
+            if (RemainingSize > Download.BLOCKSIZE)
             {
                 dataLen = Download.BLOCKSIZE;
-                FileSize -= Download.BLOCKSIZE;
+                RemainingSize -= Download.BLOCKSIZE;
             }
             else
             {
-                dataLen = (UInt16)(FileSize & 0xFFFF);
+                dataLen = RemainingSize;
             }
-            // z is both the block number given to the module and the block index used for the
+            // BlockIndex is both the block number given to the module and the index used for the
             // buffer offset.
-            status = Download.Load_SendFirmwareData(z, DataBuf, (UInt32)(z * Download.BLOCKSIZE), dataLen);
+            status = Download.Load_SendFirmwareData(BlockIndex, DataBuf, BlockIndex * Download.BLOCKSIZE, dataLen);
             if (status != 0)
             {
                 MessageBox.Show("Can't download firmware!(Code:" + status + ")");
@@ -201,8 +201,8 @@ namespace DownloadFirmware
                 return;
             }
 
-            z++;
-            if (z >= ProgressBar_Downloading.Maximum)
+            BlockIndex++;
+            if (BlockIndex >= ProgressBar_Downloading.Maximum)
             {   // Download the whole firmware file to module  
                 // Blocks the UI thread for 3.5 s before the module's firmware info is read back.
                 Thread.Sleep(3500);
