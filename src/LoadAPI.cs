@@ -194,7 +194,7 @@ namespace DownloadFirmware
             catch (Exception Ex)          
             {
                 err = Ex.Message;
-                return 1;
+                return Err_WriteError;
             }
         }
 
@@ -237,7 +237,7 @@ namespace DownloadFirmware
             catch (System.Exception Ex)
             {
                 err = Ex.Message;
-                return 2;
+                return Err_ReadError;
             }
         }
 
