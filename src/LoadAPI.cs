@@ -664,7 +664,7 @@ namespace DownloadFirmware
                 ushort ErrCode;
 
                 // 52 becomes bytes 0x34, 0x00, low byte first.
-                byte[] SendCMD = BitConverter.GetBytes((UInt16)_Load_IntoDownloadMode);                       
+                byte[] SendCMD = BitConverter.GetBytes(_Load_IntoDownloadMode);                       
                 SendBuf[0] = (byte)'@';                         //STX
                 SendBuf[1] = SendCMD[0];                        //Command LSB
                 SendBuf[2] = SendCMD[1];                        //Command MSB
@@ -716,7 +716,7 @@ namespace DownloadFirmware
                 SendCMD[1] = 73;//I
                 SendCMD[2] = 82;//R
                 SendCMD[3] = (byte)'@';                         
-                SendCMD[4] = (byte)1;
+                SendCMD[4] = 1;
                 SendCMD[5] = (byte)'!';
                 SendCMD[6] = 0;
                 SendCMD[7] = 0;
@@ -935,7 +935,7 @@ namespace DownloadFirmware
                     SendCMD[1] = 73;//I
                     SendCMD[2] = 82;//R
                     SendCMD[3] = (byte)'@';                         
-                    SendCMD[4] = (byte)2;
+                    SendCMD[4] = 2;
                     SendCMD[5] = (byte)'!';
                     SendCMD[6] = 0;
                     SendCMD[7] = 0;
@@ -1035,7 +1035,7 @@ namespace DownloadFirmware
                     SendCMD[1] = 73;     //I
                     SendCMD[2] = 82;     //R
                     SendCMD[3] = (byte)'@';                         
-                    SendCMD[4] = (byte)(3);
+                    SendCMD[4] = 3;
                     SendCMD[5] = (byte)'!';
                     // Payload length 24: 12 name bytes, 6 date and time bytes, 2 CRC bytes and 4
                     // size bytes. The total frame is 10 + 24 = 34 bytes.
@@ -1155,11 +1155,11 @@ namespace DownloadFirmware
                     fbuf[1] = 73;//I
                     fbuf[2] = 82;//R
                     fbuf[3] = (byte)'@';
-                    fbuf[4] = (byte)4;
+                    fbuf[4] = 4;
                     fbuf[5] = (byte)'!';
                     // The count includes the 2-byte block index that precedes the data. Example:
                     // DataLen 1024 gives count 1026 and a frame of 1036 bytes.
-                    Dataarray = BitConverter.GetBytes((uint)(DataLen+2));
+                    Dataarray = BitConverter.GetBytes(DataLen+2);
                     Array.Copy(Dataarray, 0, fbuf, 6, 4);//count
                     blockArray = BitConverter.GetBytes(BlockIndex);//blockindex
                     Array.Copy(blockArray, 0, fbuf, 10, 2);
