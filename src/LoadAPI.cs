@@ -863,24 +863,21 @@ namespace DownloadFirmware
                             }
                         }                    	
                     }
-                    catch (TimeoutException ex)
+                    catch (TimeoutException)
                     {
                         // A port that opens but times out is still listed as "I7565DNM:".
-                        string reason = ex.Message;
                         PortList[TotalModules] = "I7565DNM:" + AllPortList[i];
                         TotalModules++;
                     }
-                    catch (UnauthorizedAccessException UAex)
+                    catch (UnauthorizedAccessException)
                     {
                         // A port held by another program is listed as "Com Port Busy:" so it still
                         // appears.
-                        string reason = UAex.Message;
                         PortList[TotalModules] = "Com Port Busy:" + AllPortList[i];
                         TotalModules++;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        string reason = ex.Message;
                     }
                     // Reached after every outcome, so each probed port is closed before the next
                     // one.
@@ -992,12 +989,8 @@ namespace DownloadFirmware
  
                 return Err_NoError;
             }
-            catch(Exception Ex)
+            catch(Exception)
             {
-                string Reason = Ex.Message;
-                if(Reason!="")
-                {
-                }
                 FileName = "";
                 Year = 0;
                 Month = 0;
@@ -1118,13 +1111,8 @@ namespace DownloadFirmware
 
                 return Err_NoError;
             }
-            catch(Exception Ex)
+            catch(Exception)
             {
-                string Reason = Ex.Message;
-                if(Reason!="")
-                {
-
-                }
                 return Err_AcceError;
             }
         }
@@ -1193,13 +1181,8 @@ namespace DownloadFirmware
       
                 return Err_NoError;
             }
-            catch(Exception Ex)
+            catch(Exception)
             {
-                string Reason = Ex.Message;
-                if(Reason!="")
-                {
-
-                }
                 // Exceptions here return Err_DownloadError (10) rather than Err_AcceError, unlike
                 // the other Load_ calls.
                 return Err_DownloadError;
